@@ -1,0 +1,82 @@
+using System.Windows;
+using System.Windows.Controls;
+
+namespace IMX6ULLTfBuilder;
+
+public partial class UcBitMask : UserControl
+{
+    public RegClass Reg { get; }
+
+    public RegBitMask Mask { get; }
+
+    public event EventHandler<RegClass>? ValueChanged;
+
+    public UcBitMask(RegClass reg, RegBitMask bm)
+    {
+        Reg = reg;
+        Mask = bm;
+        InitializeComponent();
+        TbBitOffect.Text = $"{Mask.BitOffect}";
+        TbBitValue.Text = $"0x{Mask.TempValue:X08}";
+        TbBitMask.Text = Mask.BitMaskStr;
+        TbBitDesc.Text = Mask.Describe;
+        TbBitDesc.ToolTip = Mask.Describe;
+        CbCanRead.IsChecked = Mask.CanRead;
+        CbCanWrite.IsChecked = Mask.CanWrite;
+    }
+
+    private void CbCanRead_Checked(object sender, RoutedEventArgs e)
+    {
+        var r = CbCanRead.IsChecked == true ? "r" : "";
+        var w = CbCanWrite.IsChecked == true ? "w" : "";
+        Mask.WRStr = w + r;
+    }
+
+    private void TbBitOffect_LostFocus(object sender, RoutedEventArgs e)
+    {
+        try
+        {
+            var off = Convert.ToUInt32(TbBitOffect.Text.Replace("0x", "").Replace("0X", ""));
+            Mask.BitOffect = (int)off;
+            TbBitOffect.Text = $"{Mask.BitOffect}";
+            ValueChanged?.Invoke(this, Reg);
+        }
+        catch
+        {
+        }
+    }
+
+    private void TbBitValue_LostFocus(object sender, RoutedEventArgs e)
+    {
+        try
+        {
+            var val = Convert.ToUInt32(TbBitValue.Text.Replace("0x", "").Replace("0X", ""), 16);
+            Mask.TempValue = val;
+            TbBitValue.Text = $"0x{val:X08}";
+            ValueChanged?.Invoke(this, Reg);
+        }
+        catch
+        {
+        }
+    }
+
+    private void TbBitMask_LostFocus(object sender, RoutedEventArgs e)
+    {
+        try
+        {
+            var msk = Convert.ToUInt32(TbBitMask.Text.Replace("0x", "").Replace("0X", ""), 16);
+            Mask.BitMaskStr = $"0x{msk:X08}";
+            TbBitMask.Text = Mask.BitMaskStr;
+            ValueChanged?.Invoke(this, Reg);
+        }
+        catch
+        {
+        }
+    }
+
+    private void TbBitDesc_LostFocus(object sender, RoutedEventArgs e)
+    {
+        Mask.Describe = TbBitDesc.Text;
+        TbBitDesc.ToolTip = Mask.Describe;
+    }
+}
