@@ -30,9 +30,9 @@ namespace IMX6ULLTfBuilder
             IDCDCommend cmd;
             switch ((DCDCommenType)this.CbCmdType.SelectedValue)
             {
-                case DCDCommenType.WriteData:cmd=new DCDWriteDataCommend(0, WriteWidth.IMX_DCD_WRITEWIDTH_32);break;
+                case DCDCommenType.WriteData:cmd=new DCDWriteDataCommend(0, WriteWidth.bit32);break;
                 case DCDCommenType.CheckData:
-                    cmd=new DCDCheckDataCmd(DCDCheckDataCmd.CheckDataMask.checkAnySet, WriteWidth.IMX_DCD_WRITEWIDTH_32)
+                    cmd=new DCDCheckDataCmd(DCDCheckDataCmd.CheckDataMask.UnEqual0, WriteWidth.bit32)
                         ;break;
                 case DCDCommenType.NOP:cmd=new DCDNopCommend();break;
                 case DCDCommenType.Unlock:cmd=new DCDUnLockCommend(0);break;

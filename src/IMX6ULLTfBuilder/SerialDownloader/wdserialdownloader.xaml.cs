@@ -1,4 +1,4 @@
-using IMX6ULLTfBuilder.SDPCommend;
+using static IMX6ULLTfBuilder.Sdp.SDPCommend;
 using Microsoft.Win32;
 using System;
 using System.IO;
