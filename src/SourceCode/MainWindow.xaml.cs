@@ -68,7 +68,7 @@ namespace IMX6ULLTfBuilder
 
         private void BDCDBuilder_Down(object sender, MouseButtonEventArgs e)
         {
-            new WdRegBitViewer().Show();
+            new WdRegBitViewer().ShowDialog();
         }
 
         private void Window_Loaded(object sender, RoutedEventArgs e)
@@ -116,6 +116,7 @@ namespace IMX6ULLTfBuilder
             if (dialog.ShowDialog() == true)
             {
                 TbDownDcd.Text = dialog.FileName;
+                IMXDCDCmdArray.DefDCDFile = dialog.FileName;
                 TbDownDcd.ToolTip = TbDownDcd.Text;
             }
 
@@ -731,6 +732,7 @@ namespace IMX6ULLTfBuilder
                     using Font font = new ("宋体", wd.LcdNewParams.FontSize);
                     g.DrawString(wd.LcdNewParams.Text, font, brush, wd.LcdNewParams.StartX, wd.LcdNewParams.StartY);
                 }
+                UpdateVirtuallyBitmap();
             }
         }
 

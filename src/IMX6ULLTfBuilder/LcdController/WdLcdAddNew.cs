@@ -76,7 +76,7 @@ public partial class WdLcdAddNew : Window
             if (string.IsNullOrWhiteSpace(TbImgPath.Text))
                 throw new Exception("必须选择图片");
 
-            LcdNewParams.Text    = TbImgPath.Text;
+            LcdNewParams.ImgPath = TbImgPath.Text;
             LcdNewParams.Width   = int.Parse(TbImgW.Text);
             LcdNewParams.Height  = int.Parse(TbImgH.Text);
             LcdNewParams.StartX  = int.Parse(TbImgPointX.Text);

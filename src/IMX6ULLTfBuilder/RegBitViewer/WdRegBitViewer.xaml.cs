@@ -21,6 +21,14 @@ public partial class WdRegBitViewer : Window
     {
         TbCfgPath.Text = RegConfigs.DefCfgPath;
         regConfigs = RegConfigs.ReadFrom(RegConfigs.DefCfgPath) ?? regConfigs;
+        LoadCfgView();
+    }
+
+    /// <summary>
+    /// 显示当前配置的版本、描述和寄存器树
+    /// </summary>
+    private void LoadCfgView()
+    {
         TbCfgVer.Text = regConfigs.Var;
         TbCfgDesc.Text = regConfigs.Describe;
         TvRegs.Items.Clear();
@@ -60,6 +68,7 @@ public partial class WdRegBitViewer : Window
         {
             TbCfgPath.Text = ofd.FileName;
             regConfigs = RegConfigs.ReadFrom(ofd.FileName) ?? regConfigs;
+            LoadCfgView();
         }
     }
 
