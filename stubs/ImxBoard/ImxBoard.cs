@@ -25,6 +25,11 @@ namespace BoardStub
         /// <summary>跳转地址处没有IVT时的错误状态</summary>
         private const int ErrNoIvt = 0x33;
 
+        private static readonly string[] CmdNames = { "", "drawbitmap", "printstring", "setbackled", "fullrect", "touchoutscreen", "touchoutpc", "touchcolor",
+            "pcmsetsamprote", "pcmplaydata", "pcmplaystop", "emmcread", "emmcwrite", "sdin", "sdread", "sdwrite" };
+        private static readonly Dictionary<int, string> SdpNames = new() { [0x0101] = "READ_REGISTER", [0x0202] = "WRITE_REGISTER", [0x0404] = "WRITE_FILE",
+            [0x0505] = "ERROR_STATUS", [0x0a0a] = "DCD_WRITE", [0x0b0b] = "JUMP_ADDRESS", [0x0c0c] = "SKIP_DCD_HEADER" };
+
         private readonly int master, slave;
         private readonly Thread thread;
         private readonly object sendLock = new();
@@ -191,7 +196,7 @@ namespace BoardStub
             int count = (int)BE(c, 7);
             uint data = BE(c, 11);
             byte[] hab = BEBytes(HABOpen);
-            Log?.WriteLine($"SDP {type:X04} addr={addr:X08} format={fmt:X02} count={count} data={data:X08}");
+            Log?.WriteLine($"{SdpNames.GetValueOrDefault(type, $"{type:X04}")} addr={addr:X08} format={fmt:X02} count={count} data={data:X08}");
             switch (type)
             {
                 case 0x0101:
@@ -271,7 +276,7 @@ namespace BoardStub
         {
             byte[] c = ReadBytes(ReadBytes(1)[0]);
             byte[] reply = Array.Empty<byte>();
-            Log?.WriteLine($"cmd {c[0]} {Convert.ToHexString(c, 1, c.Length - 1)}");
+            Log?.WriteLine($"{(c[0] < CmdNames.Length ? CmdNames[c[0]] : c[0])} {Convert.ToHexString(c, 1, c.Length - 1)}");
             switch (c[0])
             {
                 case 1:

@@ -23,12 +23,11 @@ namespace WindowsAPI
         /// 打开设备
         /// </summary>
         /// <param name="info"></param>
-        /// <param name="timeout">读写超时（毫秒）</param>
-        public HIDDeviceAsyncIO(HIDDeviceInfo info, int timeout = 3000)
+        public HIDDeviceAsyncIO(HIDDeviceInfo info)
         {
             stream = info.Device.Open();
-            stream.ReadTimeout = timeout;
-            stream.WriteTimeout = timeout;
+            stream.ReadTimeout = 3000;
+            stream.WriteTimeout = 3000;
         }
 
         /// <summary>
