@@ -66,13 +66,12 @@ public class BoardCommandTests : IDisposable
     }
 
     [Fact]
-    public void TouchPointsReachThePcWhileListening()
+    public async Task TouchPointsReachThePcWhileListening()
     {
         var got = new TaskCompletionSource<IMXPortCmdLib.TouchPoint>();
         Assert.True(port.SetTouchOutToPC(true, pt => got.TrySetResult(pt)));
         board.Touch(300, 400, 5, 6);
-        Assert.True(got.Task.Wait(5000));
-        var p = got.Task.Result;
+        var p = await got.Task.WaitAsync(TimeSpan.FromSeconds(5));
         Assert.Equal((300, 400, 5, 6), (p.PointX, p.PointY, p.SizeW, p.SizeH));
         var ex = Assert.Throws<IOException>(() => port.IsSdIn());
         Assert.Equal("先关闭虚拟控制台再操作！", ex.Message);
