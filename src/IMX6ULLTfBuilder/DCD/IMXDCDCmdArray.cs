@@ -57,7 +57,6 @@ namespace IMX6ULLTfBuilder
             {
                 throw new InvalidDataException("不是DCD表");
             }
-            Tag = head[0];
             Version = head[3];
             byte[] buf = new byte[(head[1] << 8 | head[2]) - 4];
             stream.ReadExactly(buf);

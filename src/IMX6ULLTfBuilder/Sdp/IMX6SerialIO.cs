@@ -108,20 +108,17 @@ namespace IMX6ULLTfBuilder
         /// </summary>
         private byte[] ReadData(int len)
         {
+            if (hid == null)
+            {
+                return port!.ReadBytes(len);
+            }
             byte[] buf = new byte[len];
             for (int n = 0; n < len;)
             {
-                if (hid != null)
-                {
-                    byte[] rpt = hid.ReadReport();
-                    int c = Math.Min(rpt.Length - 1, len - n);
-                    Array.Copy(rpt, 1, buf, n, c);
-                    n += c;
-                }
-                else
-                {
-                    n += port!.Read(buf, n, len - n);
-                }
+                byte[] rpt = hid.ReadReport();
+                int c = Math.Min(rpt.Length - 1, len - n);
+                Array.Copy(rpt, 1, buf, n, c);
+                n += c;
             }
             return buf;
         }
