@@ -273,13 +273,13 @@ namespace IMX6ULLTfBuilder
             {
                 try
                 {
-                    byte[] dslen = new byte[2];
-                    port.Read(dslen, 0, 2);
+                    //数据可能分几次到达，长度头和数据都要读全
+                    byte[] dslen = ReadBytes(port, 2);
                     int len = (dslen[0] << 8) | dslen[1];
                     byte[] datas = new byte[len];
                     if (len > 0)
                     {
-                        port.Read(datas, 0, len);
+                        datas = ReadBytes(port, len);
                     }
                     act?.Invoke(datas);
                 }catch

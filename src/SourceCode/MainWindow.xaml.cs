@@ -292,7 +292,8 @@ namespace IMX6ULLTfBuilder
                 }
                 //由于重复生成，而用户没修改的时候可以直接使用tag里面缓存的数据
                 IMXIVTBuilder? imx = TbDownOut.Tag as IMXIVTBuilder;
-                if (imx == null)
+                //缓存的镜像由别的Flash类型生成时（IVT偏移不是1024）也要重新生成
+                if (imx == null || imx.IVTStruct.SelfAddr - imx.BootDataStruct.StartAddr != 1024)
                 {
                     //生成并加载数据
                     CbFlashType.SelectedIndex = 2;
@@ -519,8 +520,10 @@ namespace IMX6ULLTfBuilder
             IgVirtuallyScreen.Source = new WriteableBitmap(800, 480, source == null ? 72 : 72 * source.CompositionTarget.TransformToDevice.M11, source == null ? 72 : 72 * source.CompositionTarget.TransformToDevice.M22,PixelFormats.Bgr24,null);
             IgTouchScreen.Source = new WriteableBitmap(800, 480, source == null ? 72 : 72 * source.CompositionTarget.TransformToDevice.M11, source == null ? 72 : 72 * source.CompositionTarget.TransformToDevice.M22, PixelFormats.Bgr24, null);
             //更新虚拟像素
+            //只在第一次创建时填充白色，改变窗口大小不清除已画的内容
+            bool isNewBitmap = VirtuallyBitmap == null;
             VirtuallyBitmap ??= new Bitmap(800, 480, System.Drawing.Imaging.PixelFormat.Format24bppRgb);
-            for (int y = 0; y < 480; y++)
+            for (int y = 0; isNewBitmap && y < 480; y++)
             {
                 for (int x = 0; x < 800; x++)
                 {
@@ -964,7 +967,8 @@ namespace IMX6ULLTfBuilder
                         }
                         i += blen;
                         offect += (uint)(blen / 512);
-                        PbWRWriting.Dispatcher.InvokeAsync(() => PbWRWriting.Value = i * 100f / fst.Length);
+                        float p = i * 100f / fst.Length;
+                        PbWRWriting.Dispatcher.InvokeAsync(() => PbWRWriting.Value = p);
                     }
                 });
             }
@@ -1007,7 +1011,8 @@ namespace IMX6ULLTfBuilder
                         }
                         i += blen;
                         offect += (uint)(blen / 512);
-                        PbWRWriting.Dispatcher.InvokeAsync(() => PbWRWriting.Value = i * 100f / fst.Length);
+                        float p = i * 100f / fst.Length;
+                        PbWRWriting.Dispatcher.InvokeAsync(() => PbWRWriting.Value = p);
                     }
                 });
             }

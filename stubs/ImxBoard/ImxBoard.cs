@@ -78,13 +78,17 @@ namespace BoardStub
         /// <summary>内存中的一个32位值（小端）</summary>
         public uint ReadMemory(uint addr) => Load(addr, 4);
 
-        /// <summary>给开发板一个触摸点，开启触摸输出到PC时发出</summary>
+        /// <summary>给开发板一个触摸点，开启触摸输出到PC时发出；像慢速串口一样逐字节到达</summary>
         public void Touch(int x, int y, int w, int h)
         {
             Log?.WriteLine($"touch {x} {y} {w} {h}");
             if (TouchToPC)
             {
-                Send(new byte[] { 0, 7, 1, (byte)x, (byte)(x >> 8), (byte)y, (byte)(y >> 8), (byte)w, (byte)h });
+                foreach (byte b in new byte[] { 0, 7, 1, (byte)x, (byte)(x >> 8), (byte)y, (byte)(y >> 8), (byte)w, (byte)h })
+                {
+                    Send(new[] { b });
+                    Thread.Sleep(10);
+                }
             }
         }
 

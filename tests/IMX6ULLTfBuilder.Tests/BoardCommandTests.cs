@@ -69,10 +69,15 @@ public class BoardCommandTests : IDisposable
     public async Task TouchPointsReachThePcWhileListening()
     {
         var got = new TaskCompletionSource<IMXPortCmdLib.TouchPoint>();
-        Assert.True(port.SetTouchOutToPC(true, pt => got.TrySetResult(pt)));
+        var second = new TaskCompletionSource<IMXPortCmdLib.TouchPoint>();
+        Assert.True(port.SetTouchOutToPC(true, pt => { if (!got.TrySetResult(pt)) second.TrySetResult(pt); }));
+        // 每个点都逐字节到达：长度头和数据要读全，下一帧才能对齐
         board.Touch(300, 400, 5, 6);
         var p = await got.Task.WaitAsync(TimeSpan.FromSeconds(5));
         Assert.Equal((300, 400, 5, 6), (p.PointX, p.PointY, p.SizeW, p.SizeH));
+        board.Touch(700, 20, 3, 4);
+        p = await second.Task.WaitAsync(TimeSpan.FromSeconds(5));
+        Assert.Equal((700, 20, 3, 4), (p.PointX, p.PointY, p.SizeW, p.SizeH));
         var ex = Assert.Throws<IOException>(() => port.IsSdIn());
         Assert.Equal("先关闭虚拟控制台再操作！", ex.Message);
         Assert.True(port.SetTouchOutToPC(false, null));

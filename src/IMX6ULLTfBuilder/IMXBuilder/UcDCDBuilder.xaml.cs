@@ -91,16 +91,19 @@ namespace IMX6ULLTfBuilder
                     {
                         int index = i;
                         TextBox t1 = new TextBox() { Text = $"{lcmd.Values[i]:X08}", Width = 98, Margin = new Thickness(0, 2, 32, 2) };
+                        TreeViewItem tiv = new TreeViewItem() { Header = t1, Tag = i };
                         t1.LostFocus += (s, e) =>
                         {
                             try
                             {
+                                //删除前面的值后序号会变，取项中当前的序号
+                                index = (int)tiv.Tag;
                                 lcmd.Values[index] = Convert.ToUInt32(t1.Text, 16);
                                 t1.Text = $"{lcmd.Values[index]:X08}";
                             }
                             catch { }
                         };
-                        ti.Items.Add(new TreeViewItem() { Header = t1, Tag = i });
+                        ti.Items.Add(tiv);
                     }
                 }
             }
@@ -221,16 +224,19 @@ namespace IMX6ULLTfBuilder
                 var index = lcmd.Values.Count;
                 lcmd.Values.Add(0x00000000);
                 TextBox t1 = new TextBox() { Text = $"{lcmd.Values[index]:X08}", Width = 98, Margin = new Thickness(0, 2, 32, 2) };
+                TreeViewItem tiv = new TreeViewItem() { Header = t1,Tag= index };
                 t1.LostFocus += (s, e) =>
                 {
                     try
                     {
+                        //删除前面的值后序号会变，取项中当前的序号
+                        index = (int)tiv.Tag;
                         lcmd.Values[index] = Convert.ToUInt32(t1.Text, 16);
                         t1.Text = $"{lcmd.Values[index]:X08}";
                     }
                     catch { }
                 };
-                ti.Items.Add(new TreeViewItem() { Header = t1,Tag= index });
+                ti.Items.Add(tiv);
                 cucmd.UpdateCmdHex();
             }
         }

@@ -115,6 +115,7 @@ public partial class WdRegBitViewer : Window
         TbRegAddr.Text = $"{Addr:X08}";
         Value = reg.RegValue;
         TbRegValue.Text = $"{Value:X08}";
+        TbRegDesc.Text = reg.Describe;
 
         CbBits.Items.Clear();
         foreach (var bm in reg.Bits)

@@ -28,7 +28,7 @@ namespace IMX6ULLTfBuilder
         private void Button_Click(object sender, RoutedEventArgs e)
         {
             IDCDCommend cmd;
-            switch ((DCDCommenType)this.CbCmdType.SelectedValue)
+            switch ((DCDCommenType?)this.CbCmdType.SelectedValue)
             {
                 case DCDCommenType.WriteData:cmd=new DCDWriteDataCommend(0, WriteWidth.bit32);break;
                 case DCDCommenType.CheckData:
