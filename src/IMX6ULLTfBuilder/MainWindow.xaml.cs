@@ -321,7 +321,7 @@ namespace IMX6ULLTfBuilder
                         int wl = 512;
                         dio.WritSector(data.Skip(i).Take(wl).ToArray(), 1024 + i);
                         i += wl;
-                        PbDown.Dispatcher.InvokeAsync(()=>PbDown.Value= (float)(i * 100) / (float)data.Length);
+                        PbDown.Dispatcher.InvokeAsync(()=>PbDown.Value= (float)(i * 100) / data.Length);
                     }
                 });
             }
@@ -781,13 +781,12 @@ namespace IMX6ULLTfBuilder
                 }
                 int r = Convert.ToInt32(TbTouchColor.Text, 16);
                 byte a = (byte)(r >> 24);
-                byte B = (byte)(r >> 16);
+                byte R = (byte)(r >> 16);
                 byte G = (byte)(r >> 8);
-                byte R = (byte)r;
+                byte B = (byte)r;
                 pointBrush?.Dispose();
-                pointBrush = null;
-                pointBrush = new SolidBrush(System.Drawing.Color.FromArgb(a,B,G,R));
-                TbTouchColorShow.Background = new SolidColorBrush(System.Windows.Media.Color.FromArgb(a, B, G, R));
+                pointBrush = new SolidBrush(System.Drawing.Color.FromArgb(a,R,G,B));
+                TbTouchColorShow.Background = new SolidColorBrush(System.Windows.Media.Color.FromArgb(a, R, G, B));
             }
             catch (Exception ex)
             {
