@@ -53,7 +53,7 @@ namespace IMX6ULLTfBuilder
         {
             byte[] head = new byte[4];
             stream.ReadExactly(head);
-            if (head[0] != 0xD2)
+            if (head[0] != Tag)
             {
                 throw new InvalidDataException("不是DCD表");
             }

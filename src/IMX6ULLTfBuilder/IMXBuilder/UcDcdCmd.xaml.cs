@@ -32,7 +32,7 @@ namespace IMX6ULLTfBuilder
                 CbPmWidth.Items.Add(WriteWidth.bit8);
                 CbPmWidth.Items.Add(WriteWidth.bit16);
                 CbPmWidth.Items.Add(WriteWidth.bit32);
-                CbPmWidth.SelectedValue = (WriteWidth)(wcmd.CommendParam & 0x07);
+                CbPmWidth.SelectedValue = (WriteWidth)wcmd.CommendParam & WriteWidth.mask;
             }
             else if (Cmd is DCDCheckDataCmd ccmd)
             {
@@ -47,7 +47,7 @@ namespace IMX6ULLTfBuilder
                 CbPmWidth.Items.Add(WriteWidth.bit8);
                 CbPmWidth.Items.Add(WriteWidth.bit16);
                 CbPmWidth.Items.Add(WriteWidth.bit32);
-                CbPmWidth.SelectedValue = (WriteWidth)(ccmd.CommendParam & 0x07);
+                CbPmWidth.SelectedValue = (WriteWidth)ccmd.CommendParam & WriteWidth.mask;
             }
             else if(Cmd is DCDNopCommend)
             {
