@@ -215,8 +215,7 @@ namespace IMX6ULLTfBuilder
             {
                 var param = new WriteDataCmdParam(new byte[8], 0);
                 cmd.RegValues.Add(param);
-                var items = ti.Items;
-                items.Add(new TreeViewItem() { Header = new UcDcdCmdItem(param), Tag = param });
+                ti.Items.Add(new TreeViewItem() { Header = new UcDcdCmdItem(param), Tag = param });
                 cucmd.UpdateCmdHex();
             }
             else if (ti!=null && ti.Tag is DCDUnLockCommend lcmd)

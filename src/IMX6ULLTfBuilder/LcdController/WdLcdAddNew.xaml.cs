@@ -126,10 +126,10 @@ public partial class WdLcdAddNew : Window
                 return;
             int color = Convert.ToInt32(TbLcdFullColor.Text, 16);
             // 拆分十六进制颜色值为Alpha、Red、Green、Blue四个分量
-            byte alpha = (byte)((color >> 24));
-            byte r     = (byte)((color >> 16));
-            byte g     = (byte)((color >> 8));
-            byte b     = (byte)((color));
+            byte alpha = (byte)(color >> 24);
+            byte r     = (byte)(color >> 16);
+            byte g     = (byte)(color >> 8);
+            byte b     = (byte)color;
 
             TbLcdFullColorShow.Background = new SolidColorBrush(System.Windows.Media.Color.FromArgb(alpha, r, g, b));
         }

@@ -29,7 +29,7 @@ public class RegBitMask
     [JsonIgnore] public bool IsSelected
     {
         get => TempValue == BitMask;
-        set => TempValue = (uint)(value ? (int)BitMask : 0);
+        set => TempValue = value ? BitMask : 0;
     }
 
     /// <summary>

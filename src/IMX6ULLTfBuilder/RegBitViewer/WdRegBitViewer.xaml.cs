@@ -245,7 +245,7 @@ public partial class WdRegBitViewer : Window
             {
                 if (tvi.Parent is TreeViewItem p)
                 {
-                    if ((p.Tag is RegClass reg))
+                    if (p.Tag is RegClass reg)
                     {
                         reg.Bits.Remove(bm);
                         p.Items.Remove(tvi);

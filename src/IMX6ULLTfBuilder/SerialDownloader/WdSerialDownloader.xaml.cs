@@ -218,7 +218,7 @@ namespace IMX6ULLTfBuilder
             for (int i = 0; i < Datas.Length; i += 16)
             {
                 var bline = new UcBinaryLine();
-                bline.UpdateContent(((ulong)i) + addr, i, Datas);
+                bline.UpdateContent((ulong)i + addr, i, Datas);
                 _ = LbBinLines.Items.Add(bline);
             }
         }

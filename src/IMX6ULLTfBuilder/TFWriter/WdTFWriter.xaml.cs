@@ -42,8 +42,7 @@ namespace IMX6ULLTfBuilder
                 {
                     throw new Exception("非管理员模式无法写入TF卡的mbr表部分！请关闭本软件后用管理员身份重新运行。");
                 }
-                var drv = CbDrives.SelectedItem;
-                if (drv is not TFDiskDriveInfo dinfo)
+                if (CbDrives.SelectedItem is not TFDiskDriveInfo dinfo)
                 {
                     throw new Exception("必须选择一个可写入的TF卡设备");
                 }
