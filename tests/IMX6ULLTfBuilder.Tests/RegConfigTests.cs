@@ -38,5 +38,8 @@ public class RegConfigTests
         reg.Bits[1].TempValue = 1;
         // 字段以外的位保持不变
         Assert.Equal(0x97u, reg.RegValue);
+        // 超出掩码的字段值不溢出到相邻的位
+        reg.Bits[1].TempValue = 7;
+        Assert.Equal(0xB7u, reg.RegValue);
     }
 }

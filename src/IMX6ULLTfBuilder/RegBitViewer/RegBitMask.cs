@@ -15,7 +15,7 @@ public class RegBitMask
     public uint GetValue(uint src)
     {
         src &= ~(BitMask << BitOffect);
-        return src | (TempValue << BitOffect);
+        return src | ((TempValue & BitMask) << BitOffect);
     }
 
     public void SetValue(uint val)
