@@ -36,13 +36,14 @@ public partial class UcBitMask : UserControl
     {
         try
         {
-            var off = Convert.ToUInt32(TbBitOffect.Text.Replace("0x", "").Replace("0X", ""));
+            var off = Convert.ToUInt32(TbBitOffect.Text, TbBitOffect.Text.StartsWith("0x", StringComparison.OrdinalIgnoreCase) ? 16 : 10);
             Mask.BitOffect = (int)off;
             TbBitOffect.Text = $"{Mask.BitOffect}";
             ValueChanged?.Invoke(this, Reg);
         }
         catch
         {
+            TbBitOffect.Text = $"{Mask.BitOffect}";
         }
     }
 
@@ -57,6 +58,7 @@ public partial class UcBitMask : UserControl
         }
         catch
         {
+            TbBitValue.Text = $"0x{Mask.TempValue:X08}";
         }
     }
 
@@ -71,6 +73,7 @@ public partial class UcBitMask : UserControl
         }
         catch
         {
+            TbBitMask.Text = Mask.BitMaskStr;
         }
     }
 

@@ -157,6 +157,7 @@ public partial class WdRegBitViewer : Window
                 }
                 catch
                 {
+                    TbRegAddr.Text = $"{reg.RegAddr:X08}";
                 }
             }
         }
@@ -172,10 +173,11 @@ public partial class WdRegBitViewer : Window
                 {
                     var val = Convert.ToUInt32(TbRegValue.Text, 16);
                     reg.RegValue = val;
-                    TbRegValue.Text = $"{reg.RegValue:X08}";
+                    UpdateSel(reg);
                 }
                 catch
                 {
+                    TbRegValue.Text = $"{reg.RegValue:X08}";
                 }
             }
         }
