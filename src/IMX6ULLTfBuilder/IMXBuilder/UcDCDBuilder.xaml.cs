@@ -57,7 +57,7 @@ namespace IMX6ULLTfBuilder
                             ccmd.Address = Convert.ToUInt32(t1.Text, 16);
                             t1.Text = $"{ccmd.Address:X08}";
                         }
-                        catch { }
+                        catch { t1.Text = $"{ccmd.Address:X08}"; }
                     };
                     ti.Items.Add(new TreeViewItem() { Header = t1, ToolTip = "要检查的地址" });
 
@@ -69,7 +69,7 @@ namespace IMX6ULLTfBuilder
                             ccmd.Mask = Convert.ToUInt32(t2.Text, 16);
                             t2.Text = $"{ccmd.Mask:X08}";
                         }
-                        catch { }
+                        catch { t2.Text = $"{ccmd.Mask:X08}"; }
                     };
                     ti.Items.Add(new TreeViewItem() { Header = t2, ToolTip = "检查时用到的掩码" });
 
@@ -81,7 +81,7 @@ namespace IMX6ULLTfBuilder
                             ccmd.Count = string.IsNullOrWhiteSpace(t3.Text) ? null : Convert.ToUInt32(t3.Text, 16);
                             t3.Text = ccmd.Count == null ? "" : $"{ccmd.Count:X08}";
                         }
-                        catch { }
+                        catch { t3.Text = ccmd.Count == null ? "" : $"{ccmd.Count:X08}"; }
                     };
                     ti.Items.Add(new TreeViewItem() { Header = t3, ToolTip = "可选轮询计数。如果未指定计数，则此命令将无限期轮询，直到满足退出条件。" });
                 }
@@ -101,7 +101,7 @@ namespace IMX6ULLTfBuilder
                                 lcmd.Values[index] = Convert.ToUInt32(t1.Text, 16);
                                 t1.Text = $"{lcmd.Values[index]:X08}";
                             }
-                            catch { }
+                            catch { t1.Text = $"{lcmd.Values.ElementAtOrDefault(index):X08}"; }
                         };
                         ti.Items.Add(tiv);
                     }
@@ -128,7 +128,7 @@ namespace IMX6ULLTfBuilder
                             ccmd.Address = Convert.ToUInt32(t1.Text, 16);
                             t1.Text = $"{ccmd.Address:X08}";
                         }
-                        catch { }
+                        catch { t1.Text = $"{ccmd.Address:X08}"; }
                     };
                     ti.Items.Add(new TreeViewItem() { Header = t1, ToolTip = "要检查的地址" });
 
@@ -140,7 +140,7 @@ namespace IMX6ULLTfBuilder
                             ccmd.Mask = Convert.ToUInt32(t2.Text, 16);
                             t2.Text = $"{ccmd.Mask:X08}";
                         }
-                        catch { }
+                        catch { t2.Text = $"{ccmd.Mask:X08}"; }
                     };
                     ti.Items.Add(new TreeViewItem() { Header = t2, ToolTip = "检查时用到的掩码" });
 
@@ -152,7 +152,7 @@ namespace IMX6ULLTfBuilder
                             ccmd.Count = string.IsNullOrWhiteSpace(t3.Text) ? null : Convert.ToUInt32(t3.Text, 16);
                             t3.Text = ccmd.Count == null ? "" : $"{ccmd.Count:X08}";
                         }
-                        catch { }
+                        catch { t3.Text = ccmd.Count == null ? "" : $"{ccmd.Count:X08}"; }
                     };
                     ti.Items.Add(new TreeViewItem() { Header = t3, ToolTip = "可选轮询计数。如果未指定计数，则此命令将无限期轮询，直到满足退出条件。" });
                 }
@@ -233,7 +233,7 @@ namespace IMX6ULLTfBuilder
                         lcmd.Values[index] = Convert.ToUInt32(t1.Text, 16);
                         t1.Text = $"{lcmd.Values[index]:X08}";
                     }
-                    catch { }
+                    catch { t1.Text = $"{lcmd.Values.ElementAtOrDefault(index):X08}"; }
                 };
                 ti.Items.Add(tiv);
                 cucmd.UpdateCmdHex();

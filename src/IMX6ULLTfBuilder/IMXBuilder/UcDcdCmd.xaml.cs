@@ -115,7 +115,7 @@ namespace IMX6ULLTfBuilder
                     byte v = Convert.ToByte(TbEng.Text.Replace("0X","").Replace("0x",""), 16);
                     cmd.CommendParam = v;
                 }
-                catch { }
+                catch { TbEng.Text = $"{cmd.CommendParam:X02}"; }
                 this.UpdateCmdHex();
             }
         }

@@ -27,7 +27,7 @@ namespace IMX6ULLTfBuilder
             }
             catch
             {
-
+                this.TbAddr.Text = $"{this.Data.Addr:X08}";
             }
         }
 
@@ -40,7 +40,7 @@ namespace IMX6ULLTfBuilder
             }
             catch
             {
-
+                this.TbVal.Text = $"{this.Data.Value:X08}";
             }
         }
     }

@@ -61,7 +61,7 @@ namespace IMX6ULLTfBuilder
             this.TbBinFile.ToolTip = $"起始位置:0x{impbld.IVTStruct.EntryEnterAddr - impbld.IVTStruct.SelfAddr:X08}";
             this.TbBinFile.Text = fp;
             //保存到默认位置
-            using var stm = File.OpenWrite(IMXDCDCmdArray.DefDCDFile);
+            using var stm = File.Create(IMXDCDCmdArray.DefDCDFile);
             this.DBuilder.CmdArray.WriteTo(stm);
         }
 
