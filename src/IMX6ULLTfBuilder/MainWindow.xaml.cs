@@ -360,6 +360,11 @@ namespace IMX6ULLTfBuilder
                     //缓存数据
                     TbDownOut.Tag = imx;
                 }
+                else if (!fi.FullName.Equals(Path.GetFullPath(saveFileDialog.FileName), StringComparison.OrdinalIgnoreCase))
+                {
+                    //imx文件直接复制到保存位置
+                    fi = fi.CopyTo(saveFileDialog.FileName, true);
+                }
                 TbDownOut.Text = fi.FullName;
             }
             catch (Exception ex)
@@ -452,6 +457,10 @@ namespace IMX6ULLTfBuilder
                 byte G = (byte)(r >> 8);
                 byte B = (byte)r;
                 TbLcdFullColorShow.Background = new SolidColorBrush(System.Windows.Media.Color.FromArgb(a, R, G, B));
+            }
+            catch (Exception ex) when (ex is FormatException or OverflowException or ArgumentException)
+            {
+                //颜色还没输入完整，不提示
             }
             catch (Exception ex)
             {
@@ -712,6 +721,10 @@ namespace IMX6ULLTfBuilder
                 byte r = (byte)(trscolor >> 16), g = (byte)(trscolor >> 8), b = (byte)(trscolor);
                 TbLcdBlockTransColorShow.Background = new SolidColorBrush(System.Windows.Media.Color.FromArgb(0xff, r, g, b));
             }
+            catch (Exception ex) when (ex is FormatException or OverflowException or ArgumentException)
+            {
+                //颜色还没输入完整，不提示
+            }
             catch (Exception ex)
             {
                 MessageBox.Show(this, ex.InnerException?.Message ?? ex.Message, "错误", MessageBoxButton.OK, MessageBoxImage.Error);
@@ -787,6 +800,10 @@ namespace IMX6ULLTfBuilder
                 pointBrush?.Dispose();
                 pointBrush = new SolidBrush(System.Drawing.Color.FromArgb(a,R,G,B));
                 TbTouchColorShow.Background = new SolidColorBrush(System.Windows.Media.Color.FromArgb(a, R, G, B));
+            }
+            catch (Exception ex) when (ex is FormatException or OverflowException or ArgumentException)
+            {
+                //颜色还没输入完整，不提示
             }
             catch (Exception ex)
             {

@@ -133,6 +133,10 @@ public partial class WdLcdAddNew : Window
 
             TbLcdFullColorShow.Background = new SolidColorBrush(System.Windows.Media.Color.FromArgb(alpha, r, g, b));
         }
+        catch (Exception ex) when (ex is FormatException or OverflowException or ArgumentException)
+        {
+            //颜色还没输入完整，不提示
+        }
         catch (Exception ex)
         {
             MessageBox.Show(this, ex.InnerException?.Message ?? ex.Message, "错误", MessageBoxButton.OK, MessageBoxImage.Error);
